@@ -37,23 +37,12 @@ namespace SqlServerStandIn
             Thread.Sleep(Timeout.Infinite);
         }
 
-        public void Stop()
-        {
-            this.listener.Stop();
-        }
-
         private void Accept()
         {
-            try
+            while (true)
             {
-                while (true)
-                {
-                    TcpClient client = this.listener.AcceptTcpClient();
-                    new Thread(() => this.Serve(client)) { IsBackground = true }.Start();
-                }
-            }
-            catch (SocketException)
-            {
+                TcpClient client = this.listener.AcceptTcpClient();
+                new Thread(() => this.Serve(client)) { IsBackground = true }.Start();
             }
         }
 
