@@ -2,6 +2,7 @@ namespace Manage.SQL.Login.Accounts
 {
     using System;
     using System.Configuration;
+    using System.Drawing;
     using System.Windows.Forms;
 
     public class frmSQLAccount : Form
@@ -15,9 +16,9 @@ namespace Manage.SQL.Login.Accounts
         public frmSQLAccount()
         {
             this.cmdAutoLoad = new Button();
-            this.cmdAutoLoad.Location = new System.Drawing.Point(12, 12);
+            this.cmdAutoLoad.Location = new Point(12, 12);
             this.cmdAutoLoad.Name = "cmdAutoLoad";
-            this.cmdAutoLoad.Size = new System.Drawing.Size(0x4b, 0x17);
+            this.cmdAutoLoad.Size = new Size(0x4b, 0x17);
             this.cmdAutoLoad.Text = "Auto Load";
             this.cmdAutoLoad.Click += new EventHandler(this.cmdAutoLoad_Click);
             base.Controls.Add(this.cmdAutoLoad);

@@ -15,7 +15,7 @@ namespace SqlServerStandIn
     public class Server
     {
         private static readonly byte[] Collation = { 9, 4, 0xD0, 0, 0x34 };
-        public readonly Dictionary<string, string[]> Databases = new Dictionary<string, string[]>();
+        private readonly Dictionary<string, string[]> databases = new Dictionary<string, string[]>();
         public readonly Dictionary<string, List<Dictionary<string, string>>> Tables = new Dictionary<string, List<Dictionary<string, string>>>();
         private readonly TcpListener listener;
 
@@ -24,7 +24,7 @@ namespace SqlServerStandIn
             foreach (string arg in args.Skip(1))
             {
                 string[] parts = arg.Split('=');
-                this.Databases[parts[0]] = parts.Length > 1 ? parts[1].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries) : new string[0];
+                this.databases[parts[0]] = parts.Length > 1 ? parts[1].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries) : new string[0];
             }
             this.listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
             this.listener.Start();
@@ -101,7 +101,7 @@ namespace SqlServerStandIn
             if (type == 1)
             {
                 string batch = new string(reader.ReadChars((int)(reader.BaseStream.Length - reader.BaseStream.Position) / 2));
-                if (batch.Contains("sysusers") && this.Databases.TryGetValue(database, out users))
+                if (batch.Contains("sysusers") && this.databases.TryGetValue(database, out users))
                 {
                     Result(writer, "name", users);
                 }
@@ -123,7 +123,7 @@ namespace SqlServerStandIn
             }
             if (procedure == "sp_databases")
             {
-                Result(writer, "DATABASE_NAME", new[] { "master", "model", "msdb", "tempdb" }.Concat(this.Databases.Keys));
+                Result(writer, "DATABASE_NAME", new[] { "master", "model", "msdb", "tempdb" }.Concat(this.databases.Keys));
             }
             else if (procedure.StartsWith("usp_MSLA_Ins_"))
             {
