@@ -128,6 +128,7 @@ namespace SqlServerStandIn
             else if (procedure.StartsWith("usp_MSLA_Ins_"))
             {
                 string table = "MSLA_" + procedure.Substring(13);
+                string idColumn = table + "_Id";
                 lock (this.Tables)
                 {
                     if (!this.Tables.ContainsKey(table))
@@ -135,10 +136,10 @@ namespace SqlServerStandIn
                         this.Tables[table] = new List<Dictionary<string, string>>();
                     }
                     this.Tables[table].Add(row);
-                    row[table + "_Id"] = this.Tables[table].Count.ToString();
+                    row[idColumn] = this.Tables[table].Count.ToString();
                     Console.WriteLine(table + ": " + string.Join("; ", row.Select(pair => pair.Key + "=" + pair.Value)));
                 }
-                Result(writer, table + "_Id", new[] { row[table + "_Id"] });
+                Result(writer, idColumn, new[] { row[idColumn] });
             }
             else
             {
