@@ -306,6 +306,10 @@ namespace Manage.SQL.Login.Accounts
                                                 reader2.Close();
                                             }
                                         }
+                                        else
+                                        {
+                                            reader2.Close();
+                                        }
                                     }
                                 }
                             }
@@ -320,6 +324,10 @@ namespace Manage.SQL.Login.Accounts
                         if ((reader != null) && !reader.IsClosed)
                         {
                             reader.Close();
+                        }
+                        if ((reader2 != null) && !reader2.IsClosed)
+                        {
+                            reader2.Close();
                         }
                     }
                 }
