@@ -216,8 +216,8 @@ namespace Manage.SQL.Login.Accounts
 
         private void cmdAutoLoad_Click(object sender, EventArgs e)
         {
-            string str = "";
-            string str2 = "";
+            string serverId = "";
+            string databaseId = "";
             SqlParameter[] commandParameters = null;
             SqlDataReader reader = null;
             SqlDataReader reader2 = null;
@@ -227,7 +227,7 @@ namespace Manage.SQL.Login.Accounts
                 // checked or every server fails.
                 frmSQLAccount.mblnDidAutoLoad = true;
                 this.Cursor = Cursors.WaitCursor;
-                foreach (object obj2 in this.chkSQLServers.CheckedItems)
+                foreach (object server in this.chkSQLServers.CheckedItems)
                 {
                     Application.DoEvents();
                     // The catch reports the failure and moves on to the next checked server. The
@@ -236,12 +236,12 @@ namespace Manage.SQL.Login.Accounts
                     {
                         try
                         {
-                            str = "";
-                            commandParameters = new SqlParameter[] { new SqlParameter("@Server_Name", obj2.ToString()), new SqlParameter("@Server_Notes", "Added by AutoLoader.") };
+                            serverId = "";
+                            commandParameters = new SqlParameter[] { new SqlParameter("@Server_Name", server.ToString()), new SqlParameter("@Server_Notes", "Added by AutoLoader.") };
                             reader = SqlHelper.ExecuteReader(this.mstrConnection, CommandType.StoredProcedure, "usp_MSLA_Ins_Server", commandParameters);
                             if (reader.Read())
                             {
-                                str = reader["MSLA_Server_Id"].ToString();
+                                serverId = reader["MSLA_Server_Id"].ToString();
                             }
                             if (!reader.IsClosed)
                             {
@@ -249,30 +249,29 @@ namespace Manage.SQL.Login.Accounts
                             }
                             // A server is only read when usp_MSLA_Ins_Server returned an id.
                             // Without one, its databases and accounts are never loaded.
-                            if (!str.Equals(""))
+                            if (!serverId.Equals(""))
                             {
-                                string str3 = this.mstrTempConn;
                                 // mstrTempConn must contain the exact text "Data Source=;" for the
                                 // checked server to be put in. If it doesn't, the string is used
                                 // unchanged and every server reads from the same source.
-                                str3 = str3.Replace("Data Source=;", "Data Source=" + obj2.ToString() + ";");
-                                reader = SqlHelper.ExecuteReader(str3, CommandType.StoredProcedure, "sp_databases");
+                                string serverConn = this.mstrTempConn.Replace("Data Source=;", "Data Source=" + server.ToString() + ";");
+                                reader = SqlHelper.ExecuteReader(serverConn, CommandType.StoredProcedure, "sp_databases");
                                 while (reader.Read())
                                 {
-                                    string str4 = reader["DATABASE_NAME"].ToString();
+                                    string databaseName = reader["DATABASE_NAME"].ToString();
                                     // System databases are skipped. The match is exact and
                                     // case-sensitive, so "MASTER" would be loaded as a user
                                     // database.
-                                    if ((!str4.Equals("master") && !str4.Equals("model")) && (!str4.Equals("msdb") && !str4.Equals("tempdb")))
+                                    if ((!databaseName.Equals("master") && !databaseName.Equals("model")) && (!databaseName.Equals("msdb") && !databaseName.Equals("tempdb")))
                                     {
-                                        commandParameters = new SqlParameter[] { new SqlParameter("@MSLA_Server_Id", str), new SqlParameter("@Database_Name", str4), new SqlParameter("@Database_Notes", "Added by AutoLoader.") };
+                                        commandParameters = new SqlParameter[] { new SqlParameter("@MSLA_Server_Id", serverId), new SqlParameter("@Database_Name", databaseName), new SqlParameter("@Database_Notes", "Added by AutoLoader.") };
                                         reader2 = SqlHelper.ExecuteReader(this.mstrConnection, CommandType.StoredProcedure, "usp_MSLA_Ins_Database", commandParameters);
                                         // Accounts are read only when usp_MSLA_Ins_Database
                                         // returns an id. The server and database ids both feed
                                         // Encrypt below.
                                         if (reader2.Read())
                                         {
-                                            str2 = reader2["MSLA_Database_Id"].ToString();
+                                            databaseId = reader2["MSLA_Database_Id"].ToString();
                                             // reader2 is reassigned just below, so the insert
                                             // reader has to be closed first.
                                             if (!reader2.IsClosed)
@@ -280,10 +279,10 @@ namespace Manage.SQL.Login.Accounts
                                                 reader2.Close();
                                             }
                                             // The builder keeps the server and credentials from
-                                            // str3 and only swaps the catalog, e.g. Initial
+                                            // serverConn and only swaps the catalog, e.g. Initial
                                             // Catalog=Sales.
-                                            SqlConnectionStringBuilder databaseConn = new SqlConnectionStringBuilder(str3);
-                                            databaseConn.InitialCatalog = str4;
+                                            SqlConnectionStringBuilder databaseConn = new SqlConnectionStringBuilder(serverConn);
+                                            databaseConn.InitialCatalog = databaseName;
                                             // Lists only users that map to a login and have
                                             // database access, leaving out dbo.
                                             reader2 = SqlHelper.ExecuteReader(databaseConn.ConnectionString, CommandType.Text, "select [name] from sysusers where islogin=1 and hasdbaccess=1 and [name] <> 'dbo'");
@@ -293,12 +292,12 @@ namespace Manage.SQL.Login.Accounts
                                                 // insert shows a message and the rest still load.
                                                 try
                                                 {
-                                                    commandParameters = new SqlParameter[] { new SqlParameter("@MSLA_Database_Id", str2), new SqlParameter("@Account_Type", "Auto Loaded"), new SqlParameter("@Login_Id", reader2["name"].ToString()), new SqlParameter("@Password", Manage.SQL.Login.Accounts.Crypto.Encrypt("PASSPHRASE_PLACEHOLDER", str, str2, "SHA1", 2, "IV_PLACEHOLDER16", 0x100)), new SqlParameter("@Account_Notes", "Added by AutoLoader.\r\nAccount password set to password...\r\nPlease change it to the correct password!") };
+                                                    commandParameters = new SqlParameter[] { new SqlParameter("@MSLA_Database_Id", databaseId), new SqlParameter("@Account_Type", "Auto Loaded"), new SqlParameter("@Login_Id", reader2["name"].ToString()), new SqlParameter("@Password", Manage.SQL.Login.Accounts.Crypto.Encrypt("PASSPHRASE_PLACEHOLDER", serverId, databaseId, "SHA1", 2, "IV_PLACEHOLDER16", 0x100)), new SqlParameter("@Account_Notes", "Added by AutoLoader.\r\nAccount password set to password...\r\nPlease change it to the correct password!") };
                                                     SqlHelper.ExecuteNonQuery(this.mstrConnection, CommandType.StoredProcedure, "usp_MSLA_Ins_Account", commandParameters);
                                                 }
-                                                catch (Exception exception)
+                                                catch (Exception ex)
                                                 {
-                                                    MessageBox.Show(exception.Message);
+                                                    MessageBox.Show(ex.Message);
                                                 }
                                             }
                                             if (!reader2.IsClosed)
@@ -314,9 +313,9 @@ namespace Manage.SQL.Login.Accounts
                                 }
                             }
                         }
-                        catch (Exception exception2)
+                        catch (Exception ex)
                         {
-                            MessageBox.Show(exception2.Message);
+                            MessageBox.Show(ex.Message);
                         }
                     }
                     finally
@@ -332,10 +331,10 @@ namespace Manage.SQL.Login.Accounts
                     }
                 }
             }
-            catch (Exception exception3)
+            catch (Exception ex)
             {
                 this.Cursor = Cursors.Default;
-                MessageBox.Show(exception3.Message);
+                MessageBox.Show(ex.Message);
             }
             // This runs after the outer catch too, so the dialog reports completion and closes
             // even after an error.
