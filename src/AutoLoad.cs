@@ -205,9 +205,9 @@ namespace Manage.SQL.Login.Accounts
         {
             this.Cursor = Cursors.WaitCursor;
             NetworkManagement.Servers servers = new NetworkManagement.Servers(NetworkManagement.ServerType.SQLServer);
-            foreach (string str in servers)
+            foreach (string serverName in servers)
             {
-                this.chkSQLServers.Items.Add(str);
+                this.chkSQLServers.Items.Add(serverName);
                 // Keeps the form painting while each found server is added.
                 Application.DoEvents();
             }
@@ -295,9 +295,9 @@ namespace Manage.SQL.Login.Accounts
                                                     commandParameters = new SqlParameter[] { new SqlParameter("@MSLA_Database_Id", databaseId), new SqlParameter("@Account_Type", "Auto Loaded"), new SqlParameter("@Login_Id", reader2["name"].ToString()), new SqlParameter("@Password", Manage.SQL.Login.Accounts.Crypto.Encrypt("PASSPHRASE_PLACEHOLDER", serverId, databaseId, "SHA1", 2, "IV_PLACEHOLDER16", 0x100)), new SqlParameter("@Account_Notes", "Added by AutoLoader.\r\nAccount password set to password...\r\nPlease change it to the correct password!") };
                                                     SqlHelper.ExecuteNonQuery(this.mstrConnection, CommandType.StoredProcedure, "usp_MSLA_Ins_Account", commandParameters);
                                                 }
-                                                catch (Exception ex)
+                                                catch (Exception exception)
                                                 {
-                                                    MessageBox.Show(ex.Message);
+                                                    MessageBox.Show(exception.Message);
                                                 }
                                             }
                                             if (!reader2.IsClosed)
@@ -313,9 +313,9 @@ namespace Manage.SQL.Login.Accounts
                                 }
                             }
                         }
-                        catch (Exception ex)
+                        catch (Exception exception)
                         {
-                            MessageBox.Show(ex.Message);
+                            MessageBox.Show(exception.Message);
                         }
                     }
                     finally
@@ -331,10 +331,10 @@ namespace Manage.SQL.Login.Accounts
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception exception)
             {
                 this.Cursor = Cursors.Default;
-                MessageBox.Show(ex.Message);
+                MessageBox.Show(exception.Message);
             }
             // This runs after the outer catch too, so the dialog reports completion and closes
             // even after an error.
